@@ -176,12 +176,12 @@ namespace GarmeRo
                 {
                     try
                     {
-                        if (File.Exists(RemoteInstall.agentInstallDir + RemoteInstall.DEFAULT_AGENT_MSI))
+                        if (File.Exists(RemoteInstall.agentInstallDir + RemoteInstall.BulkInstallDir + "\\" + RemoteInstall.DEFAULT_AGENT_MSI))
                         {
-                            File.Delete(RemoteInstall.agentInstallDir + RemoteInstall.DEFAULT_AGENT_MSI);
+                            File.Delete(RemoteInstall.agentInstallDir + RemoteInstall.BulkInstallDir + "\\" + RemoteInstall.DEFAULT_AGENT_MSI);
                         }
                         Utils.Util.UploadLogPrint(RemoteInstall.DEFAULT_AGENT_MSI + " download failed");
-                        pbStatus.Value = 100;
+                        Dispatcher.Invoke(new Action(() => pbStatus.Value = 100));
                     }
                     catch (Exception)
                     {
