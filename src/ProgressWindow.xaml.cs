@@ -28,8 +28,8 @@ namespace GarmeRo
         private const int WS_SYSMENU = 0x80000;
         private int sysCount;
         public string InstallText { get; set; }
-	    private static bool isprogressAdded = false;
-	    private static int downloadcount;
+	    private bool isprogressAdded = false;
+	    private int downloadcount;
         public ProgressWindow()
         {
             InitializeComponent();
@@ -79,7 +79,7 @@ namespace GarmeRo
                     // Cleared here so only a verified file lets installation start. Without a
                     // download, the initial true skips straight to installing.
                     downloadSuccess = false;
-	                downloadcount = 2;
+	                downloadcount = 1;
 	                // Seeds a 0 so the loop has a last value to report before the first download
 	                // callback arrives.
 	                dowloadProgress.Add(0);
@@ -206,9 +206,8 @@ namespace GarmeRo
                 if (e.ProgressPercentage == 100)
                 {
                     // Each 100 report moves the overall bar one step of 100 / (sysCount +
-                    // downloadcount). With 3 systems and a download that is 100 / (3 + 2) = 20 per
-                    // step, so the bar ends below 100. Without a download, downloadcount keeps its
-                    // last static value: 0 on the first run, giving 100 / 3 per system.
+                    // downloadcount). With 3 systems and a download that is 100 / (3 + 1) = 25 per
+                    // step. Without a download, downloadcount stays 0, giving 100 / 3 per system.
                     pbStatus.Value += (100.0 / (sysCount + downloadcount));
 	                isprogressAdded = true;
                 }
