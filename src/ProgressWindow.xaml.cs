@@ -89,7 +89,7 @@ namespace GarmeRo
                     // It ends on success, cancel and error alike.
                     while (!downloadComplete)
                     {
-                        if (dowloadProgress.Count > 0)
+                        if (dowloadProgress.Count > 0 && !isprogressAdded)
                         {
                             worker.ReportProgress(int.Parse(dowloadProgress[dowloadProgress.Count - 1].ToString()), "Downloading " + RemoteInstall.DEFAULT_AGENT_MSI);
                         }
