@@ -191,6 +191,8 @@ namespace GarmeRo
             catch (Exception ex)
             {
                 Utils.Util.LogPrint("worker_DoWork::" + ex.ToString());
+                // Passed on, so worker_Completed sees it in e.Error and reports the run as failed.
+                throw;
             }
 
 
