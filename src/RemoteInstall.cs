@@ -47,6 +47,8 @@ namespace GarmeRo
             catch (Exception ex)
             {
                 Util.LogPrint("DownloadMSI::" + ex.ToString());
+                // No completion event follows, so the caller must not wait for one.
+                throw;
             }
         }
 

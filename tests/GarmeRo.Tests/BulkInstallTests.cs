@@ -50,6 +50,24 @@ public class BulkInstallTests
     }
 
     [Fact]
+    public void DownloadMSI_PassesOnAnErrorBeforeTheDownloadStarts()
+    {
+        // The window waits for the download's completion event, which never comes if the
+        // download cannot start, so the error must reach the window's worker instead.
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+        RemoteInstall.agentInstallDir = dir;
+        RemoteInstall.downloadUrl = "updates.example.com/Agent.msi";
+        try
+        {
+            Assert.Throws<UriFormatException>(() => RemoteInstall.DownloadMSI());
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void AddErrorMsgs_FilesPendingMessagesUnderTheNextTitleOnly()
     {
         ErrorWindowUtil.AddErrorMsg("copy failed");
