@@ -181,6 +181,7 @@ namespace GarmeRo
                             File.Delete(RemoteInstall.agentInstallDir + RemoteInstall.BulkInstallDir + "\\" + RemoteInstall.DEFAULT_AGENT_MSI);
                         }
                         Utils.Util.UploadLogPrint(RemoteInstall.DEFAULT_AGENT_MSI + " download failed");
+                        ErrorWindowUtil.AddErrorMsg(RemoteInstall.DEFAULT_AGENT_MSI + " download failed"); //NO I18N
                         Dispatcher.Invoke(new Action(() => pbStatus.Value = 100));
                     }
                     catch (Exception)
