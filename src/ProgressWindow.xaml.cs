@@ -20,7 +20,7 @@ namespace GarmeRo
         /// Static, so the value outlives this window and is shared by all instances.
         /// </summary>
         public static bool isSuccess = false;
-        private ArrayList dowloadProgress = new ArrayList();
+        private ArrayList downloadProgress = new ArrayList();
         /// <summary>
         /// Standard Win32 index of the window style value.
         /// </summary>
@@ -82,16 +82,16 @@ namespace GarmeRo
 	                downloadcount = 1;
 	                // Seeds a 0 so the loop has a last value to report before the first download
 	                // callback arrives.
-	                dowloadProgress.Add(0);
+	                downloadProgress.Add(0);
                     RemoteInstall.DownloadMSI();
                     worker.ReportProgress(0, "Downloading " + RemoteInstall.DEFAULT_AGENT_MSI);
                     // The loop ends only when client_DownloadFileCompleted sets downloadComplete.
                     // It ends on success, cancel and error alike.
                     while (!downloadComplete)
                     {
-                        if (dowloadProgress.Count > 0 && !isprogressAdded)
+                        if (downloadProgress.Count > 0 && !isprogressAdded)
                         {
-                            worker.ReportProgress(int.Parse(dowloadProgress[dowloadProgress.Count - 1].ToString()), "Downloading " + RemoteInstall.DEFAULT_AGENT_MSI);
+                            worker.ReportProgress(int.Parse(downloadProgress[downloadProgress.Count - 1].ToString()), "Downloading " + RemoteInstall.DEFAULT_AGENT_MSI);
                         }
                         System.Threading.Thread.Sleep(100);
                     }
@@ -262,7 +262,7 @@ namespace GarmeRo
             try
             {
                 // Every percentage is appended. worker_DoWork reads only the latest entry.
-                dowloadProgress.Add(e.ProgressPercentage);
+                downloadProgress.Add(e.ProgressPercentage);
             }
             catch (Exception ex)
             {
